@@ -127,9 +127,6 @@ namespace PelteTor.Modules
         {
             try
             {
-                // Connects with the address and port from the user config before the reply parsers
-                // are registered.
-                Init(_usrCfg.IP, _usrCfg.Port);
                 // Each parser is keyed by the command text that SplitRecv returns as the first
                 // element, so these keys must match the commands sent exactly.
                 AddParseFunc("program no", doProgramNo);
@@ -137,6 +134,9 @@ namespace PelteTor.Modules
                 AddParseFunc("gas conc", doGasConc);
                 AddParseFunc("gflow", doGasFlow);
                 AddParseFunc("zflow", doZeroFlow);
+                // Connects with the address and port from the user config once the reply parsers
+                // are registered, so that the handshake's reply already reaches doProgramNo.
+                Init(_usrCfg.IP, _usrCfg.Port);
                 DataChanged?.Invoke(null);
                 SetEnable(_usrCfg.IsEnable);
             }
