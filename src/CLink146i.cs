@@ -220,8 +220,8 @@ namespace PelteTor.Modules
         }
         public List<MtdItem> GetMtdItems()
         {
-            if (_sysCfg.MtdParam != null) { _sysCfg.MtdList.Add(_sysCfg.MtdParam); }
-            if (_sysCfg.MtdCon != null) { _sysCfg.MtdList.Add(_sysCfg.MtdCon); }
+            if (_sysCfg.MtdParam != null && !_sysCfg.MtdList.Contains(_sysCfg.MtdParam)) { _sysCfg.MtdList.Add(_sysCfg.MtdParam); }
+            if (_sysCfg.MtdCon != null && !_sysCfg.MtdList.Contains(_sysCfg.MtdCon)) { _sysCfg.MtdList.Add(_sysCfg.MtdCon); }
             return _sysCfg.MtdList;
         }
         public ModuleState GetState()
@@ -495,12 +495,12 @@ namespace PelteTor.Modules
             if (strs.Length < 5) { return false; }
             _status.GasConAct = Convert.ToDouble(strs[1]);
             _status.GasConSet = Convert.ToDouble(strs[3]);
-            // Values reported in ppb are multiplied by 1000, the same factor SetConc applies
-            // before sending.
+            // Values reported in ppb are divided by 1000 to ppm, the inverse of the factor SetConc
+            // applies before sending.
             if (strs[4] == "ppb")
             {
-                _status.GasConAct *= 1000;
-                _status.GasConSet *= 1000;
+                _status.GasConAct /= 1000;
+                _status.GasConSet /= 1000;
             }
             return true;
         }

@@ -112,6 +112,9 @@ namespace PelteTor.Tests
             module.SetMtdValue(Value(module.SysCfg.MtdParam.Name, 1, 3));
             Assert.True(module.SetMtdValue(Value(module.SysCfg.MtdCon.Name, 5, 0.25)));
             Assert.True(WaitFor(() => Math.Abs(module.Status.TotalFlowSet - 5) < 1e-9 && module.Status.GasConSet == 0.25));
+            _device.Unit = "ppb";
+            Assert.True(module.SetMtdValue(Value(module.SysCfg.MtdCon.Name, 5, 0.5)));
+            Assert.True(WaitFor(() => module.Status.GasConSet == 0.5));
         }
 
         [Fact]

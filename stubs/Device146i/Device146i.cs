@@ -14,6 +14,8 @@ namespace PelteTor.Stubs
     {
         // Concentration in ppm of the cylinder that the gas flow is taken from.
         const double CylinderConc = 100;
+        // The unit that "gas conc" reports in: ppm, or ppb.
+        public string Unit = "ppm";
         TcpListener _listener;
         byte _id;
         int _gas = 0;
@@ -85,11 +87,12 @@ namespace PelteTor.Stubs
                 double conc = (_conc.ContainsKey(key) ? _conc[key] : 0) / 1000;
                 double flow = _flow.ContainsKey(key) ? _flow[key] : 0;
                 double gasFlow = flow * conc / CylinderConc;
+                double shown = Unit == "ppb" ? conc * 1000 : conc;
                 switch (cmd)
                 {
                     case "program no": return "146i stand-in";
                     case "status": return "00 run " + (char)('A' + _gas - 1) + " span " + _level;
-                    case "gas conc": return "act " + conc + " set " + conc + " ppm";
+                    case "gas conc": return "act " + shown + " set " + shown + " " + Unit;
                     case "gflow": return "act " + gasFlow + " set " + gasFlow;
                     case "zflow": return "act " + (flow - gasFlow) + " set " + (flow - gasFlow);
                 }
