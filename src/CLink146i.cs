@@ -296,7 +296,7 @@ namespace PelteTor.Modules
                 con *= 1000;
                 // The span level in the command is the last accepted SpanLevelSet, not the current
                 // argument.
-                string cmd = string.Format($"set gas {gasChan[_status.ChannelSet]} span conc {_status.SpanLevelSet} {con}");
+                string cmd = $"set gas {gasChan[_status.ChannelSet]} span conc {_status.SpanLevelSet} {con}";
                 if (CSendData(cmd, 2000).Contains("ok"))
                 {
                     CSendData("status", 2000);
@@ -313,7 +313,7 @@ namespace PelteTor.Modules
         {
             try
             {
-                string cmd = string.Format($"set gas {gasChan[_status.ChannelSet]} span flow {_status.SpanLevelSet} {flow}");
+                string cmd = $"set gas {gasChan[_status.ChannelSet]} span flow {_status.SpanLevelSet} {flow}";
                 if (CSendData(cmd, 2000).Contains("ok"))
                 {
                     CSendData("status", 2000);
@@ -485,7 +485,7 @@ namespace PelteTor.Modules
             if (strs.Length < 5) { return false; }
             // The first letter of the third field maps to a channel number, A to 1, B to 2, and so
             // on, matching the gasChan positions used when sending.
-            _status.ChannelAct = Convert.ToInt32(strs[2][0] - 'A' + 1);
+            _status.ChannelAct = strs[2][0] - 'A' + 1;
             _status.SpanLevelAct = Convert.ToInt32(strs[4]);
             return true;
         }
