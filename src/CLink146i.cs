@@ -161,7 +161,7 @@ namespace PelteTor.Modules
                 Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
             }
         }
-        public void SetRunState(PelteTor.DataDef.RUNState state)
+        public void SetRunState(RUNState state)
         {
         }
         public bool SetMtdValue(MtdValue data)
